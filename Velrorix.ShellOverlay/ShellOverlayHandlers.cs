@@ -293,17 +293,16 @@ namespace Velrorix.ShellOverlay
         {
             try
             {
-                using RegistryKey? sync = Registry.CurrentUser.OpenSubKey(SyncRootManagerRegistryPath, writable: false);
-                if (sync is null)
+                using RegistryKey? syncRootManagerKey = Registry.CurrentUser.OpenSubKey(SyncRootManagerRegistryPath, writable: false);
+                if (syncRootManagerKey is null)
                 {
                     return [];
                 }
 
                 var roots = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                string[] subKeyNames = sync.GetSubKeyNames();
-                foreach (string subKeyName in subKeyNames)
+                foreach (string subKeyName in syncRootManagerKey.GetSubKeyNames())
                 {
-                    using RegistryKey? child = sync.OpenSubKey(subKeyName, writable: false);
+                    using RegistryKey? child = syncRootManagerKey.OpenSubKey(subKeyName, writable: false);
                     if (child is null)
                     {
                         continue;
